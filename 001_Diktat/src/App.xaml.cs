@@ -2,7 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using Diktat.Audio;
-using Diktat.Editions;
+using static Diktat.Editions;
 using Diktat.Engine;
 using Diktat.Input;
 using Diktat.Localization;

@@ -75,7 +75,7 @@ static class DevTools
         await Shot("1-listening");
 
         pill.SetHandsFree();
-        await Shot("");
+        await Shot("2-hands-free");
 
         pill.ShowProcessing();
         await Shot("3-processing");
@@ -102,7 +102,7 @@ static class DevTools
             w.ShowActivated = false;
         }
 
-        var window = new SettingsWindow(settings, hook, usingGpu: true, gpuUsable: true);
+        var window = new SettingsWindow(settings, hook, gpu: true, gpuAvailable: true);
         Place(window);
         window.Show();
         await Settle(500);   // slider and combo are rendered on Loaded
@@ -116,7 +116,7 @@ static class DevTools
         await MenuSnapshot.SaveAsync(tray.Menu, Path.Combine(folder, p + "6-tray-menu.png"));
     }
 
-    static async Task Settle(int ms)
+    internal static async Task Settle(int ms)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
         while (DateTime.UtcNow < until)
@@ -128,9 +128,10 @@ static class DevTools
     /// shows, twice: once over a dark and once over a light backdrop, one
     /// above the other. The PNG carries 192 DPI at twice the pixel size.
     /// </summary>
-    static void Save(Window w, string path)
+    static void Save(Window w, string path) => Save((System.Windows.FrameworkElement)w.Content, path);
+
+    internal static void Save(System.Windows.FrameworkElement root, string path)
     {
-        var root = (System.Windows.FrameworkElement)w.Content;
         var shown = root.ActualWidth;
 
         // Surface + visual shadow, the shadow outside the margin and visible.

@@ -53,4 +53,7 @@ internal enum ChordEvent
 
     /// <summary>Esc ended a capture without saving.</summary>
     CaptureCancelled,
+
+    /// <summary>All keys of a capture were released, but they make no valid hotkey.</summary>
+    CaptureRejected,
 }

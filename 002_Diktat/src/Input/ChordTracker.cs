@@ -106,7 +106,7 @@ internal sealed class ChordTracker
         get
         {
             var m = Mods.None;
-            if (_lctrl || _rctrl) m |= Mods.Control;
+            if (_lctrl || _rctrl) m |= Mods.Ctrl;
             if (_lalt || _ralt) m |= Mods.Alt;
             if (_lshift || _rshift) m |= Mods.Shift;
             if (_lwin || _rwin) m |= Mods.Win;
@@ -391,7 +391,7 @@ internal sealed class ChordTracker
                     var h = new Hotkey(_capturePeakMods, _captureKey);
                     CapturedHotkey = h.IsValid ? h : null;
                     events.Add(new ChordSignal(CapturedHotkey is null
-                        ? ChordEvent.CaptureRejected : ChordEvent.CaptureCompleted, -1));
+                        ? ChordEvent.CaptureRejected : ChordEvent.CaptureDone, -1));
                 }
             }
         }

@@ -196,7 +196,7 @@ internal sealed class HotkeyHook : IDisposable
         {
             d = _tracker.OnInput(vk, down);
             foreach (var e in d.Events)
-                if (e is ChordEvent.CaptureDone or ChordEvent.CaptureCancelled)
+                if (e is ChordEvent.CaptureDone or ChordEvent.CaptureCancelled or ChordEvent.CaptureRejected)
                 {
                     captured = _tracker.CapturedHotkey;
                     finished = true;
