@@ -9,8 +9,8 @@ public class PersonalDictionaryTests
     [Fact]
     public void ApplyReplacesWholeWordsLongestFirstIgnoringCase()
     {
-        var entries = new[] { R("york", "Y"), R("new york", "NYC"), R("cost", "$1") };
-        Assert.Equal("NYC and Y, newyorker: $1", PersonalDictionary.Apply("New   York and york, newyorker: COST", entries));
+        var entries = new[] { R("york", "Y"), R("new york", "NYC"), R("cost", "$0") };
+        Assert.Equal("NYC and Y, newyorker: $0", PersonalDictionary.Apply("New   York and york, newyorker: COST", entries));
     }
 
     [Fact]
