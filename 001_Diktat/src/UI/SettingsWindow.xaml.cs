@@ -121,6 +121,7 @@ public partial class SettingsWindow : Window
             + " · transcribe.cpp 0.3.1 · Parakeet Ultra";
         // Refreshes the tooltip text in the current language; it stays null while GPU is enabled.
         if (!AsrGpu.IsEnabled) AsrGpu.ToolTip = L.T("Set.GpuUnavailable");
+        Warning.Text = L.T("Set.TypingKey");
         UpdateWarning();
     }
 

@@ -261,7 +261,8 @@ internal partial class SetupWindow : Window
             cts.Token.ThrowIfCancellationRequested();
             // Reports still queued from a cancelled run must not overwrite the next run's line.
             var progress = new Progress<PartProgress>(p => { if (!cts.IsCancellationRequested) ShowProgress(p); });
-            await SetupEngine.InstallAsync(_edition, _choices, progress, cts.Token);
+            // Off the window's thread: hashing, extracting and copying would freeze it (Cancel included).
+            await Task.Run(() => SetupEngine.InstallAsync(_edition, _choices, progress, cts.Token));
             ShowDone();
         }
         catch (Exception ex) when (!cts.IsCancellationRequested)
