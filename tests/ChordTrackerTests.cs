@@ -70,10 +70,12 @@ public class ChordTrackerTests
     }
 
     [Fact]
-    public void CaptureAcceptsRejectsAndCancelsAndSwallowsEveryKey()
+    public void CaptureAcceptsRejectsAndCancelsAndSwallowsEveryKeyPressedDuringIt()
     {
         var t = new ChordTracker();
+        t.OnInput(A, true);
         t.BeginCapture();
+        Assert.False(t.OnInput(A, false).Swallow);   // its press reached the application
         var keys = new[] { (LCtrl, true), (LShift, true), (F5, true), (F5, false), (LShift, false), (LCtrl, false) };
         var decisions = keys.Select(k => t.OnInput(k.Item1, k.Item2)).ToList();
         Assert.All(decisions, d => Assert.True(d.Swallow));

@@ -87,6 +87,21 @@ public class SetupEngineTests
     }
 
     [Fact]
+    public void ARecordedPartWhoseFilesAreGoneIsNeededAgain()
+    {
+        var parts = SpeechParts.For(new Machine(false)).ToList();
+        File.WriteAllText(Path.Combine(_dir, "install.json"),
+            System.Text.Json.JsonSerializer.Serialize(new { Parts = parts.ToDictionary(p => p.Id, p => p.Sha256) }));
+        var choices = new SetupChoices { InstallDir = _dir };
+        Directory.CreateDirectory(Path.Combine(_dir, "runtime"));
+        Assert.Equal(["parakeet"], SetupEngine.Needed(new LiteSetup(), choices).Select(p => p.Id));
+
+        Directory.Delete(Path.Combine(_dir, "runtime"));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "models")).FullName, "parakeet-ultra-Q8_0.gguf"), "");
+        Assert.Equal(["speech-cpu"], SetupEngine.Needed(new LiteSetup(), choices).Select(p => p.Id));
+    }
+
+    [Fact]
     public void APickedFolderGetsTheEditionsNameInsideIt()
     {
         Assert.Equal(Path.Combine("/home/you", "Privoscribe"), SetupEngine.FolderInside("Privoscribe", "/home/you"));

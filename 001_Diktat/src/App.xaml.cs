@@ -162,7 +162,7 @@ public partial class App : System.Windows.Application
 
         // A second Start Menu entry launches us with /autostart at login. That
         // must never reset the welcome, so only a plain launch counts as first.
-        if (Array.IndexOf(e.Args, "/autostart") < 0 || !_settings.HintShown)
+        if (Array.IndexOf(e.Args, "/autostart") < 0 && !_settings.HintShown)
         {
             _settings.HintShown = true;
             _settings.Save();

@@ -21,6 +21,7 @@ internal sealed class Transcriber : IDisposable
     private nint _model;
     private nint _session;
     private bool _backendsReady;
+    private static int _resolverSet;
     /// <summary>
     /// Static so the delegate passed to native code is never collected while the library can still
     /// log.
@@ -98,8 +99,9 @@ internal sealed class Transcriber : IDisposable
     }
 
     /// <summary>
-    /// Runs once per instance on the worker thread. The import resolver is registered before the
-    /// first P/Invoke; registering it a second time for the same assembly would throw.
+    /// Runs once per instance on the worker thread. The import resolver is registered once per
+    /// process before the first P/Invoke; registering it a second time for the same assembly would
+    /// throw.
     /// </summary>
     private unsafe void EnsureBackends()
     {
@@ -109,10 +111,11 @@ internal sealed class Transcriber : IDisposable
         // Prepending the runtime folder lets its DLLs win over same-named ones elsewhere on PATH.
         Environment.SetEnvironmentVariable("PATH", _runtimeDir + ";" + Environment.GetEnvironmentVariable("PATH"));
 
-        NativeLibrary.SetDllImportResolver(typeof(Transcriber).Assembly, (name, _, _) =>
-            name == "transcribe.dll"
-                ? NativeLibrary.Load(Path.Combine(_runtimeDir, name))
-                : 0);
+        if (Interlocked.Exchange(ref _resolverSet, 1) == 0)
+            NativeLibrary.SetDllImportResolver(typeof(Transcriber).Assembly, (name, _, _) =>
+                name == "transcribe.dll"
+                    ? NativeLibrary.Load(Path.Combine(_runtimeDir, name))
+                    : 0);
 
         _logCallback = OnNativeLog;
         TranscribeNative.transcribe_log_set(_logCallback, 0);

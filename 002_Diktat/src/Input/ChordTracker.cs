@@ -287,7 +287,7 @@ internal sealed class ChordTracker
             : ChordDecision.Pass;
     }
 
-    /// <summary>Starts recording a new hotkey. Every key is swallowed until all keys are released.</summary>
+    /// <summary>Starts recording a new hotkey. Every key pressed from now on is swallowed until all keys are released.</summary>
     public void BeginCapture()
     {
         _capturing = true;
@@ -355,6 +355,7 @@ internal sealed class ChordTracker
     {
         var keyMod = Hotkey.ModOf(vk);
         var events = new List<ChordSignal>(1);
+        bool swallow = true;
 
         if (down)
         {
@@ -375,7 +376,10 @@ internal sealed class ChordTracker
         else
         {
             if (keyMod != Mods.None) SetMod(vk, false);
-            _captureHeld.Remove(vk);
+            else _keysDown.Remove(vk);
+            // A key already down when the capture began had its press delivered unless the chord
+            // swallowed it, so its release goes the same way.
+            swallow = _captureHeld.Remove(vk) | _swallowUp.Remove(vk);
 
             // _captureAnyDown stops a key-up that was already in flight when capture began from
             // ending the capture before anything was pressed.
@@ -396,9 +400,9 @@ internal sealed class ChordTracker
             }
         }
 
-        // Every key, including the releases that finish the capture, is swallowed, so a capture
-        // never leaks input to the foreground window.
-        return new ChordDecision(Swallow: true, InjectMask: false, events);
+        // Every key pressed during the capture, including the releases that finish it, is
+        // swallowed, so a capture never leaks input to the foreground window.
+        return new ChordDecision(Swallow: swallow, InjectMask: false, events);
     }
 
     private void SetMod(int vk, bool down)

@@ -74,7 +74,7 @@ internal static partial class SetupEngine
     public static List<Component> Needed(ISetupEdition e, SetupChoices c)
     {
         var state = InstallState.Load(c.InstallDir);
-        return e.Components(Machine.Detect(), c).Where(p => !state.Has(p)).ToList();
+        return e.Components(Machine.Detect(), c).Where(p => !state.Has(p, c.InstallDir)).ToList();
     }
 
     /// <summary>What is left to download for this choice: zero once every part is already on disk.</summary>
@@ -92,7 +92,7 @@ internal static partial class SetupEngine
         StopRunning(dir);
         var state = InstallState.Load(dir);
 
-        foreach (var part in e.Components(Machine.Detect(), c).Where(p => !state.Has(p)))
+        foreach (var part in e.Components(Machine.Detect(), c).Where(p => !state.Has(p, c.InstallDir)))
         {
             ct.ThrowIfCancellationRequested();
             var target = part.TargetIn(dir);
@@ -376,10 +376,10 @@ internal static partial class SetupEngine
         public Dictionary<string, string> Parts { get; set; } = new();
         public string Version { get; set; } = "";
 
-        /// <summary>A part whose extracted folder is gone is not done, whatever the state file says.</summary>
-        public bool Has(Component c) =>
+        /// <summary>A part whose extracted folder or file is gone is not done, whatever the state file says.</summary>
+        public bool Has(Component c, string dir) =>
             Parts.TryGetValue(c.Id, out var h) && h == c.Sha256
-            && (c.Kind != Unpack.None || File.Exists(Path.Combine(c.Target, c.FileName)) || !c.AbsoluteTarget);
+            && (c.Kind != Unpack.None ? Directory.Exists(c.TargetIn(dir)) : File.Exists(Path.Combine(c.TargetIn(dir), c.FileName)));
         public void Mark(Component c) => Parts[c.Id] = c.Sha256;
 
         public static InstallState Load(string dir)
