@@ -1,6 +1,6 @@
 /*
  * Test stand-in for transcribe.cpp's transcribe.dll, so that
- * 002_Diktat/src/Engine/Transcriber.cs runs unchanged on Linux.
+ * src/Diktat.Core/Engine/Transcriber.cs runs unchanged on Linux.
  * It does no speech recognition: it exports exactly the functions declared in
  * TranscribeNative.cs, with structs laid out like its [StructLayout(Sequential)]
  * structs, and transcribe_full_text returns "<n> samples" for the last run.
