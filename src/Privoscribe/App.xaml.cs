@@ -18,9 +18,8 @@ namespace Diktat;
 /// </summary>
 public partial class App : System.Windows.Application
 {
-    const string ModelFile = "parakeet-ultra-Q8_0.gguf";
+    internal const string ModelFile = "parakeet-ultra-Q8_0.gguf";
     const float SilencePeak = 0.2f;
-    const string ShowSignal = @"Local\Privoscribe.Show";
 
     // Intent is decided on release: anything shorter than this counts as an
     // accidental tap, not a dictation.
@@ -79,10 +78,10 @@ public partial class App : System.Windows.Application
         if (SetupMode.TryRun(this, e.Args, new LiteSetup())) return;
 
         _single = new System.Threading.Mutex(initiallyOwned: true,
-            "Local\\Privoscribe.SingleInstance", out bool owns);
+            LiteLock, out bool owns);
         if (!owns)
         {
-            InstanceSignal.Ring(ShowSignal);
+            InstanceSignal.Ring(LiteShow);
             Shutdown();
             return;
         }
@@ -112,7 +111,7 @@ public partial class App : System.Windows.Application
         _pill.StopClicked += () => FinishAsync();
 
         ApplyAutostartDefault();
-        StartMenu.Ensure("Privoscribe", L.T("App.Description"), firstTime: !_settings.StartMenuApplied);
+        StartMenu.Ensure(LiteName, L.T("App.Description"), firstTime: !_settings.StartMenuApplied);
         if (!_settings.StartMenuApplied) { _settings.StartMenuApplied = true; _settings.Save(); }
 
         _tray = new TrayIcon();
@@ -158,11 +157,11 @@ public partial class App : System.Windows.Application
         }
         LoadModel(wantsGpu);
 
-        _signal = InstanceSignal.Listen(ShowSignal, Dispatcher, OpenSettings);
+        _signal = InstanceSignal.Listen(LiteShow, Dispatcher, OpenSettings);
 
         // A second Start Menu entry launches us with /autostart at login. That
         // must never reset the welcome, so only a plain launch counts as first.
-        if (Array.IndexOf(e.Args, "/autostart") < 0 && !_settings.HintShown)
+        if (Array.IndexOf(e.Args, AutostartArg) < 0 && !_settings.HintShown)
         {
             _settings.HintShown = true;
             _settings.Save();
@@ -182,7 +181,7 @@ public partial class App : System.Windows.Application
         await Task.Delay(TimeSpan.FromSeconds(20));
         if (!_settings.CheckUpdates || !UpdateCheck.Due(_settings.LastUpdateCheck)) return;
 
-        var found = await UpdateCheck.LatestAsync("privoscribe", AppVersion, CancellationToken.None);
+        var found = await UpdateCheck.LatestAsync(UpdateCheck.LiteKey, AppVersion, CancellationToken.None);
         if (found == null) return;
 
         _settings.LastUpdateCheck = DateTime.UtcNow;
@@ -468,7 +467,7 @@ public partial class App : System.Windows.Application
         EndRecordingUi();
 
         // Nothing the user saw, or too short to carry a sentence.
-        if (!presented || pcm.Length < 16000 / 3) { _state = State.Idle; _pill!.HideAnimated(); return; }
+        if (!presented || pcm.Length < Recorder.SampleRate / 3) { _state = State.Idle; _pill!.HideAnimated(); return; }
         Sounds.Stop();                                       // two-tone descend - the take is kept
 
         // Nothing said: no usable peak level. Quiet speech near the limit stays
@@ -487,7 +486,7 @@ public partial class App : System.Windows.Application
             await _modelReady;                               // first use right after launch
             var started = DateTime.UtcNow;
             var text = await _engine!.TranscribeAsync(pcm);
-            Log.Info($"take {pcm.Length / 16000.0:0.0} s -> " +
+            Log.Info($"take {pcm.Length / (double)Recorder.SampleRate:0.0} s -> " +
                      $"{(DateTime.UtcNow - started).TotalMilliseconds:0} ms on {_engine.Backend}, {text.Length} chars");
 
             text = PersonalDictionary.Apply(text, _settings.Dictionary);

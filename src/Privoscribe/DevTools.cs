@@ -26,7 +26,7 @@ static class DevTools
         {
             var pcm = ReadWav16kMono(wavPath);
             using var engine = new Transcriber(
-                Path.Combine(appDir, "runtime"), Path.Combine(appDir, "models", "parakeet-ultra-Q8_0.gguf"));
+                Path.Combine(appDir, "runtime"), Path.Combine(appDir, "models", App.ModelFile));
 
             var started = DateTime.UtcNow;
             var backend = await engine.LoadAsync(gpu);
@@ -38,7 +38,7 @@ static class DevTools
             var runMs = (DateTime.UtcNow - started).TotalMilliseconds;
 
             report = $"backend: {backend}\nload: {loadMs:0} ms\n" +
-                     $"audio: {pcm.Length / 16000.0:0.0} s\nrun: {runMs:0} ms\n" +
+                     $"audio: {pcm.Length / (double)Audio.Recorder.SampleRate:0.0} s\nrun: {runMs:0} ms\n" +
                      $"text: {text}\n";
         }
         catch (Exception ex)
@@ -132,10 +132,8 @@ static class DevTools
 
     internal static void Save(System.Windows.FrameworkElement root, string path)
     {
-        var shown = root.ActualWidth;
-
         // Surface + visual shadow, the shadow outside the margin and visible.
-        var width = (int)(shown + root.Margin.Left + root.Margin.Right);
+        var width = (int)(root.ActualWidth + root.Margin.Left + root.Margin.Right);
         var height = (int)(root.ActualHeight + root.Margin.Top + root.Margin.Bottom);
 
         // Two backdrop colours: the shadow adds over what is behind it.
@@ -153,7 +151,7 @@ static class DevTools
                 dc.DrawRectangle(brush, null, new System.Windows.Rect(0, 0, width, height));
                 dc.DrawRectangle(brush, null, new System.Windows.Rect(0, height, width, height));
             }
-            var bmp = new RenderTargetBitmap((int)(width * 2.0), (int)((height * 2) * 2.0), 192, 192, PixelFormats.Pbgra32);
+            var bmp = new RenderTargetBitmap(width * 2, height * 2 * 2, 192, 192, PixelFormats.Pbgra32);
             bmp.Render(drawing);
             var png = new PngBitmapEncoder();
             png.Frames.Add(BitmapFrame.Create(bmp));

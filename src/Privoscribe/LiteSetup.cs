@@ -13,7 +13,7 @@ namespace Diktat;
 /// </summary>
 internal sealed class LiteSetup : ISetupEdition
 {
-    public string Name        => "Privoscribe";
+    public string Name        => Editions.LiteName;
     public string ExeName     => "Privoscribe.exe";
     public string RegistryKey => "Privoscribe";
 

@@ -13,7 +13,7 @@ namespace Diktat;
 /// </summary>
 internal sealed class Settings
 {
-    public static string Folder { get; } = AppFolders.Roaming("Privoscribe", "Diktat");
+    public static string Folder { get; } = AppFolders.Roaming(Editions.LiteName, Editions.OldLiteName);
 
     static string FilePath => Path.Combine(Folder, "settings.json");
 
