@@ -132,10 +132,8 @@ internal sealed class ChordTracker
     public void Resync(bool lctrl, bool rctrl, bool lalt, bool ralt, bool lshift, bool rshift,
                        bool lwin, bool rwin, IEnumerable<int> keysDown)
     {
-        bool lc = lctrl, rc = rctrl, la = lalt, ra = ralt, ls = lshift, rs = rshift,
-             lw = lwin, rw = rwin;
-        _lctrl = lc; _rctrl = rc; _lalt = la; _ralt = ra; _lshift = ls; _rshift = rs;
-        _lwin = lw; _rwin = rw;
+        _lctrl = lctrl; _rctrl = rctrl; _lalt = lalt; _ralt = ralt; _lshift = lshift; _rshift = rshift;
+        _lwin = lwin; _rwin = rwin;
 
         _keysDown.Clear();
         foreach (int k in keysDown) _keysDown.Add(k);

@@ -17,8 +17,8 @@ internal sealed record Hotkey(Mods Modifiers, int Key)
     public const int Mouse5 = 6;
 
     public bool IsModifierOnly => Key == 0;
-    public bool IsMouse => Key == 5 || Key == 6;
-    public bool UsesSpace => Key == 32;
+    public bool IsMouse => Key is Mouse4 or Mouse5;
+    public bool UsesSpace => Key == (int)Vk.Space;
 
     /// <summary>
     /// A combination with a key is valid with any number of modifiers, even none; a modifier-only
@@ -169,10 +169,10 @@ internal sealed record Hotkey(Mods Modifiers, int Key)
     /// <summary>Welcher Modifikator steckt hinter einem Modifikator-VK? None = keiner.</summary>
     public static Mods ModOf(int vk) => vk switch
     {
-        0xA2 or 0xA3 or 0x11 => Mods.Ctrl,
-        0xA4 or 0xA5 or 0x12 => Mods.Alt,
-        0xA0 or 0xA1 or 0x10 => Mods.Shift,
-        0x5B or 0x5C => Mods.Win,
+        (int)Vk.LeftCtrl or (int)Vk.RightCtrl or (int)Vk.ControlGeneric => Mods.Ctrl,
+        (int)Vk.LeftAlt or (int)Vk.RightAlt or (int)Vk.MenuGeneric => Mods.Alt,
+        (int)Vk.LeftShift or (int)Vk.RightShift or (int)Vk.ShiftGeneric => Mods.Shift,
+        (int)Vk.LeftWin or (int)Vk.RightWin => Mods.Win,
         _ => Mods.None,
     };
 

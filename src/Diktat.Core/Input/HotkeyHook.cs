@@ -128,10 +128,10 @@ internal sealed class HotkeyHook : IDisposable
         foreach (Mods m in Hotkey.Each(hk.Modifiers))
             if (m switch
             {
-                Mods.Ctrl => Native.IsDown(162) || Native.IsDown(163),
-                Mods.Alt => Native.IsDown(164) || Native.IsDown(165),
-                Mods.Shift => Native.IsDown(160) || Native.IsDown(161),
-                _ => Native.IsDown(91) || Native.IsDown(92),
+                Mods.Ctrl => Native.IsDown((int)Vk.LeftCtrl) || Native.IsDown((int)Vk.RightCtrl),
+                Mods.Alt => Native.IsDown((int)Vk.LeftAlt) || Native.IsDown((int)Vk.RightAlt),
+                Mods.Shift => Native.IsDown((int)Vk.LeftShift) || Native.IsDown((int)Vk.RightShift),
+                _ => Native.IsDown((int)Vk.LeftWin) || Native.IsDown((int)Vk.RightWin),
             })
             { } else return false;
         // A modifier-only combination is held once all of its modifiers are down.
@@ -142,8 +142,10 @@ internal sealed class HotkeyHook : IDisposable
     public void ResyncFromHardware()
     {
         lock (_gate) _tracker.Resync(
-            Native.IsDown(162), Native.IsDown(163), Native.IsDown(164), Native.IsDown(165),
-            Native.IsDown(160), Native.IsDown(161), Native.IsDown(91), Native.IsDown(92),
+            Native.IsDown((int)Vk.LeftCtrl), Native.IsDown((int)Vk.RightCtrl),
+            Native.IsDown((int)Vk.LeftAlt), Native.IsDown((int)Vk.RightAlt),
+            Native.IsDown((int)Vk.LeftShift), Native.IsDown((int)Vk.RightShift),
+            Native.IsDown((int)Vk.LeftWin), Native.IsDown((int)Vk.RightWin),
             _tracker.Hotkeys.Where(h => !h.IsModifierOnly).Select(h => h.Key).Distinct()
                 .Where(Native.IsDown).ToList());
     }
@@ -171,13 +173,13 @@ internal sealed class HotkeyHook : IDisposable
     private nint MouseProc(int nCode, nint wParam, nint lParam)
     {
         int msg = (int)wParam;
-        if (nCode >= 0 && msg is var m && (m == WM_XBUTTONDOWN || m == WM_XBUTTONUP))
+        if (nCode >= 0 && msg is WM_XBUTTONDOWN or WM_XBUTTONUP)
         {
             var h = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
             // The high word of mouseData names the side button: 1 is the first, 2 the second;
             // anything else is ignored.
             int key = (int)(h.mouseData >> 16) switch { 1 => Hotkey.Mouse4, 2 => Hotkey.Mouse5, _ => 0 };
-            if (key != 0 && h.dwExtraInfo != Native.OurInputTag && Apply(key, m == WM_XBUTTONDOWN))
+            if (key != 0 && h.dwExtraInfo != Native.OurInputTag && Apply(key, msg == WM_XBUTTONDOWN))
                 return 1;   // schlucken
         }
         return Native.CallNextHookEx(_mouseHook, nCode, wParam, lParam);

@@ -1,6 +1,6 @@
 namespace Diktat.Input;
 
-/// <summary>The Windows virtual-key codes the chord tracker names.</summary>
+/// <summary>The Windows virtual-key codes the hotkey code names.</summary>
 internal enum Vk
 {
     ShiftGeneric = 0x10, ControlGeneric = 0x11, MenuGeneric = 0x12,
