@@ -11,9 +11,9 @@ namespace Diktat.Engine;
 internal sealed class Transcriber : IDisposable
 {
     /// <summary>
-    /// Must match Recorder.SampleRate; the padding length below is computed from it.
+    /// The recorder's rate; the padding length below is computed from it.
     /// </summary>
-    private const int SampleRate = 16_000;
+    private const int SampleRate = Audio.Recorder.SampleRate;
 
     private readonly string _runtimeDir;
     private readonly string _modelPath;

@@ -113,7 +113,7 @@ internal static partial class SetupEngine
             state.Mark(part);
             // The state file is rewritten after each part, so a cancel or a broken line costs at
             // most the part in hand, and the next run skips the rest by hash.
-            state.Save(dir, e.Version); // after every part, so a stop loses at most the one in hand
+            state.Save(dir, e.Version);
         }
 
         var exe = Path.Combine(dir, e.ExeName);
