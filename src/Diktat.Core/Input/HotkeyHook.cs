@@ -230,7 +230,7 @@ internal sealed class HotkeyHook : IDisposable
             // The handler is copied once, so an unsubscribe between the null check and the call
             // cannot cause a null call.
             var handler = CaptureFinished;
-            if (handler != null) _dispatcher.BeginInvoke((Action)(() => handler(captured!)));
+            if (handler != null) _dispatcher.BeginInvoke(() => handler(captured!));
             // Capture has ended, so the mouse hook is removed again unless a combination uses a
             // mouse button.
             RequestMouseHookSync();   // Maushook ggf. wieder aus
@@ -244,7 +244,7 @@ internal sealed class HotkeyHook : IDisposable
     }
     private void Post(Action<int>? handler, int chord)
     {
-        if (handler != null) _dispatcher.BeginInvoke((Action)(() => handler(chord)));
+        if (handler != null) _dispatcher.BeginInvoke(() => handler(chord));
     }
 
     // --- Maushook an/aus --------------------------------------------------------------

@@ -111,7 +111,7 @@ public partial class SettingsWindow : Window
         _box.CapturePrompt = L.T("Hotkey.Capture");
         _box.GermanNames = L.IsGerman;
         // Assigning the same value re-renders the name with the new prompt and language.
-        _box.Value = _box.Value;               // re-render the displayed name
+        _box.Value = _box.Value;
         MicButton.Content = (_s.Microphone ?? L.T("Set.MicDefault")) + "  ▾";
         DictionaryButton.Content = _s.Dictionary.Count == 0
             ? L.T("Set.DictionaryEdit")
