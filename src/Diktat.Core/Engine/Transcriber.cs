@@ -10,11 +10,6 @@ namespace Diktat.Engine;
 /// </summary>
 internal sealed class Transcriber : IDisposable
 {
-    /// <summary>
-    /// The recorder's rate; the padding length below is computed from it.
-    /// </summary>
-    private const int SampleRate = Audio.Recorder.SampleRate;
-
     private readonly string _runtimeDir;
     private readonly string _modelPath;
     private readonly Thread _thread;
@@ -72,7 +67,7 @@ internal sealed class Transcriber : IDisposable
     {
         if (_session == 0) throw new InvalidOperationException("The model is not loaded.");
         // Pad with 0.3 s of trailing silence so the decoder sees a clean stop.
-        var buffer = new float[pcm.Length + SampleRate * 3 / 10];
+        var buffer = new float[pcm.Length + Audio.Recorder.SampleRate * 3 / 10];
         Array.Copy(pcm, buffer, pcm.Length);
         var status = Run(buffer);
         // GPU runs can fail with a backend error, so retry once on the CPU
